@@ -142,7 +142,7 @@ namespace SelvaRa
             req.Proxy = null;
             using (var resp = (HttpWebResponse)req.GetResponse())
             {
-                if (resp.StatusCode != SelvaRa.OK)
+                if (resp.StatusCode != HttpStatusCode.OK)
                     throw new IOException("site answered " + (int)resp.StatusCode + " for the launcher installer.");
 
                 using (var body = resp.GetResponseStream())
