@@ -1,7 +1,6 @@
 /*
  * Runs the built programs as a user would: the backend stand-in on loopback, and SelvaRa.exe under
- * mono with a data folder of its own, typed to as JSON lines on standard input and read from
- * standard output.
+ * mono with a data folder of its own, typed to in JSON lines and read from its output.
  */
 using System;
 using System.Collections.Generic;
@@ -20,18 +19,11 @@ namespace SelvaRa.Tests
     {
         public static string Exe(string name) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name); }
 
-        public static string TempDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "selvara-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
+        public static string TempDir() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selvara-tests", Guid.NewGuid().ToString("N"))).FullName; }
 
-        /// <summary>A folder laid out as the game's, holding the game stand-in.</summary>
         public static string GameFolder()
         {
-            string dir = TempDir(), bin = Path.Combine(dir, "FortniteGame", "Binaries", "Win64");
-            Directory.CreateDirectory(bin);
+            string dir = TempDir(), bin = Directory.CreateDirectory(Path.Combine(dir, "FortniteGame", "Binaries", "Win64")).FullName;
             File.Copy(Exe("FortniteClient-Win64-Shipping.exe"), Path.Combine(bin, "FortniteClient-Win64-Shipping.exe"));
             return dir;
         }
@@ -46,19 +38,9 @@ namespace SelvaRa.Tests
             return File.Exists(log) ? File.ReadAllText(log) : "";
         }
 
-        public static void WaitFor(Func<bool> done)
+        public static void Command(string file, string args)
         {
-            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
-            Assert.True(done());
-        }
-
-        /// <summary>Waits for the folder dialog, then presses a key in it.</summary>
-        public static void PressInFolderDialog(string key)
-        {
-            using (var search = Process.Start("xdotool", "search --sync --name \"Browse For Folder\""))
-                Assert.True(search.WaitForExit(20000));
-            Thread.Sleep(500);
-            using (var press = Process.Start("xdotool", "key " + key)) press.WaitForExit(20000);
+            using (var p = Process.Start(file, args)) Assert.True(p.WaitForExit(20000));
         }
     }
 
@@ -71,50 +53,41 @@ namespace SelvaRa.Tests
         public Run(string exe, string args, Dictionary<string, string> env)
         {
             process.StartInfo = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
-                StandardOutputEncoding = new UTF8Encoding(false),
-            };
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
             foreach (var pair in env) process.StartInfo.EnvironmentVariables[pair.Key] = pair.Value;
-            process.OutputDataReceived += (_, e) =>
-            {
-                if (e.Data == null) return;
-                lock (Lines) { Lines.Add(e.Data); Monitor.PulseAll(Lines); }
-            };
+            process.OutputDataReceived += (_, e) => { lock (Lines) { Lines.Add(e.Data ?? ""); Monitor.PulseAll(Lines); } };
             process.Start();
             process.BeginOutputReadLine();
         }
 
-        /// <summary>The first line so far, or within 30 seconds, that matches.</summary>
+        /// <summary>The first line, so far or within 30 seconds, that matches.</summary>
         public string Wait(Func<string, bool> match)
         {
             DateTime until = DateTime.UtcNow.AddSeconds(30);
             lock (Lines)
-                while (true)
+            {
+                string hit;
+                while ((hit = Lines.FirstOrDefault(match)) == null)
                 {
-                    string hit = Lines.FirstOrDefault(match);
-                    if (hit != null) return hit;
-                    TimeSpan left = until - DateTime.UtcNow;
-                    if (left <= TimeSpan.Zero) throw new TimeoutException("no such line in:\n" + string.Join("\n", Lines));
-                    Monitor.Wait(Lines, left);
+                    if (DateTime.UtcNow > until) throw new TimeoutException("no such line in:\n" + string.Join("\n", Lines));
+                    Monitor.Wait(Lines, 500);
                 }
+                return hit;
+            }
         }
 
         public void Send(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
 
         public int Exit()
         {
-            Assert.True(process.WaitForExit(20000), "still running");
+            Assert.True(process.WaitForExit(20000));
             return process.ExitCode;
         }
 
-        public void Dispose()
-        {
-            try { if (!process.HasExited) process.Kill(); } catch { }
-        }
+        public void Dispose() { try { process.Kill(); } catch { } }
     }
 
-    /// <summary>The backend stand-in, with its users and news files in a folder of its own.</summary>
+    /// <summary>The backend stand-in, with users and news files of its own.</summary>
     sealed class Site : IDisposable
     {
         public readonly string Users, News, Address;
@@ -123,26 +96,23 @@ namespace SelvaRa.Tests
         public Site(string news = "", params string[] update)
         {
             string dir = Harness.TempDir();
-            Users = Path.Combine(dir, "users.txt");
-            News = Path.Combine(dir, "news.txt");
-            File.WriteAllText(Users, "bob@x.com:pw1:Bob\n");
-            File.WriteAllText(News, news);
+            File.WriteAllText(Users = Path.Combine(dir, "users.txt"), "bob@x.com:pw1:Bob\n");
+            File.WriteAllText(News = Path.Combine(dir, "news.txt"), news);
             string args = string.Join(" ", new[] { "0", Users, News }.Concat(update).Select(a => "\"" + a + "\""));
             Run = new Run(Harness.Exe("Backend.exe"), args, new Dictionary<string, string>());
             Address = Run.Wait(l => l.StartsWith("http://"));
         }
 
-        /// <summary>The one-time codes the site has handed out, oldest first.</summary>
+        /// <summary>The one-time codes handed out so far, oldest first.</summary>
         public List<string> Codes()
         {
-            lock (Run.Lines)
-                return Run.Lines.Where(l => l.StartsWith("POST /api/launcher/login -> 200")).Select(l => l.Split('=')[1]).ToList();
+            lock (Run.Lines) return Run.Lines.Where(l => l.StartsWith("POST /api/launcher/login -> 200")).Select(l => l.Split('=')[1]).ToList();
         }
 
         public void Dispose() { Run.Dispose(); }
     }
 
-    /// <summary>SelvaRa.exe with its own data folder, pointed at a site; started once the page has loaded.</summary>
+    /// <summary>SelvaRa.exe pointed at a site, once its page has loaded.</summary>
     sealed class Launcher : IDisposable
     {
         public readonly Run Run;
@@ -151,33 +121,23 @@ namespace SelvaRa.Tests
         public Launcher(string data, Site site)
         {
             Run = new Run(Harness.Exe("SelvaRa.exe"), "", new Dictionary<string, string>
-            {
-                ["XDG_DATA_HOME"] = data, ["SELVARA_API"] = site.Address, ["SELVARA_GAME_SECONDS"] = "3",
-            });
+            { ["XDG_DATA_HOME"] = data, ["SELVARA_API"] = site.Address, ["SELVARA_GAME_SECONDS"] = "3" });
             Run.Wait(l => l == "SelvaRa");
         }
 
         public int Send(string method, params object[] args)
         {
-            int id = ++lastId;
-            Run.Send(Json.Write(new Dictionary<string, object> { ["id"] = id, ["method"] = method, ["args"] = args }));
-            return id;
+            Run.Send(Json.Write(new Dictionary<string, object> { ["id"] = ++lastId, ["method"] = method, ["args"] = args }));
+            return lastId;
         }
 
         public Dictionary<string, object> Reply(int id) { return Parse(Run.Wait(l => l.StartsWith("{\"id\":" + id + ","))); }
 
         public Dictionary<string, object> Call(string method, params object[] args) { return Reply(Send(method, args)); }
 
-        /// <summary>The result of a call that answers with an object.</summary>
-        public Dictionary<string, object> Result(string method, params object[] args)
-        {
-            return (Dictionary<string, object>)Call(method, args)["result"];
-        }
+        public Dictionary<string, object> Result(string method, params object[] args) { return (Dictionary<string, object>)Call(method, args)["result"]; }
 
-        public Dictionary<string, object> Event(string name)
-        {
-            return (Dictionary<string, object>)Parse(Run.Wait(l => l.StartsWith("{\"evt\":\"" + name + "\"")))["payload"];
-        }
+        public Dictionary<string, object> Event(string name) { return (Dictionary<string, object>)Parse(Run.Wait(l => l.StartsWith("{\"evt\":\"" + name + "\"")))["payload"]; }
 
         static Dictionary<string, object> Parse(string line) { return (Dictionary<string, object>)Json.Parse(line); }
 

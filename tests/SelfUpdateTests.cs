@@ -31,7 +31,9 @@ namespace SelvaRa.Tests
             {
                 Assert.Equal(true, app.Call("GetInitialState")["ok"]);
                 // The offered installer is on loopback, which is not one of the site's hosts.
-                Harness.WaitFor(() => Harness.Log(data).Contains("self-update: staying on 1.0.0 (site offers 9.9.9)."));
+                string decided = "self-update: staying on 1.0.0 (site offers 9.9.9).";
+                for (int i = 0; i < 100 && !Harness.Log(data).Contains(decided); i++) Thread.Sleep(100);
+                Assert.Contains(decided, Harness.Log(data));
                 Assert.Equal(true, app.Call("Minimize")["ok"]);
             }
         }

@@ -8,7 +8,7 @@ namespace SelvaRa.Tests
     public class SignInTests
     {
         [Fact]
-        public void SignIn_RememberedIsProtectedAndSignsInSilentlyOnRestart()
+        public void SignIn_RememberedIsProtectedAndSignsInSilentlyUntilThePasswordChanges()
         {
             string data = Harness.TempDir();
             using (var site = new Site())
@@ -33,21 +33,9 @@ namespace SelvaRa.Tests
                     var state = app.Event("state");
                     Assert.Equal(true, state["signedIn"]);
                     Assert.Equal("Bob", state["name"]);
-                }
-            }
-        }
-
-        [Fact]
-        public void SilentSignIn_WithAChangedPasswordSignsOut()
-        {
-            string data = Harness.TempDir();
-            using (var site = new Site())
-            {
-                using (var app = new Launcher(data, site))
-                {
-                    app.Result("SignIn", "bob@x.com", "pw1", true);
                     app.Close();
                 }
+                // The password changed on the site: the silent sign-in fails and drops it.
                 File.WriteAllText(site.Users, "bob@x.com:pw2:Bob\n");
                 using (var app = new Launcher(data, site))
                 {

@@ -1,5 +1,6 @@
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace SelvaRa.Tests
@@ -57,17 +58,24 @@ namespace SelvaRa.Tests
             {
                 app.Call("SaveFolder", game); // the dialog opens on the saved folder
                 int id = app.Send("PickFolder");
-                Harness.PressInFolderDialog("Return");
-                var pick = (System.Collections.Generic.Dictionary<string, object>)app.Reply(id)["result"];
+                Press("Return");
+                var pick = (Dictionary<string, object>)app.Reply(id)["result"];
                 Assert.Equal(game, pick["path"]);
                 Assert.Equal(true, pick["valid"]);
 
                 id = app.Send("PickFolder");
-                Harness.PressInFolderDialog("Escape");
+                Press("Escape");
                 var cancelled = app.Reply(id);
                 Assert.Equal(true, cancelled["ok"]);
                 Assert.Null(cancelled["result"]);
             }
+        }
+
+        static void Press(string key)
+        {
+            Harness.Command("xdotool", "search --sync --name \"Browse For Folder\"");
+            Thread.Sleep(500);
+            Harness.Command("xdotool", "key " + key);
         }
 
         [Fact]
