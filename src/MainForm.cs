@@ -315,14 +315,17 @@ namespace SelvaRa
             if (!r.Ok)
                 return new Dictionary<string, object> { ["ok"] = false, ["error"] = r.Error ?? "Sign-in failed." };
 
-            settings.Email = email;
-            // Without a username from the backend, the name is the part of the email before the
-            // first '@', or the whole email if it has none.
-            settings.Name = r.Username ?? email.Split('@')[0];
-            settings.SetPassword(remember ? password : "", remember);
-            settings.Save(paths);
-            lastSession = r;
-            return new Dictionary<string, object> { ["ok"] = true, ["name"] = settings.Name };
+            lock (settings)
+            {
+                settings.Email = email;
+                // Without a username from the backend, the name is the part of the email before the
+                // first '@', or the whole email if it has none.
+                settings.Name = r.Username ?? email.Split('@')[0];
+                settings.SetPassword(remember ? password : "", remember);
+                settings.Save(paths);
+                lastSession = r;
+                return new Dictionary<string, object> { ["ok"] = true, ["name"] = settings.Name };
+            }
         }
 
         /// <summary>
@@ -331,9 +334,12 @@ namespace SelvaRa
         /// </summary>
         void SignOut()
         {
-            settings.SetPassword("", false);
-            settings.Save(paths);
-            lastSession = null;
+            lock (settings)
+            {
+                settings.SetPassword("", false);
+                settings.Save(paths);
+                lastSession = null;
+            }
         }
 
         /// <summary>
@@ -363,8 +369,11 @@ namespace SelvaRa
         /// </summary>
         void SaveFolder(string path)
         {
-            settings.GameDir = path ?? "";
-            settings.Save(paths);
+            lock (settings)
+            {
+                settings.GameDir = path ?? "";
+                settings.Save(paths);
+            }
         }
 
         object Play()
@@ -442,21 +451,27 @@ namespace SelvaRa
                 string pw = settings.GetPassword();
                 if (string.IsNullOrEmpty(pw) || string.IsNullOrEmpty(settings.Email)) return;
                 LoginResult r = Backend.Login(settings.Email, pw);
-                if (r.Ok)
+                // Under the settings lock, as SignIn, SignOut and SaveFolder take it; a sign-in or
+                // sign-out made meanwhile has replaced the password tried here and wins.
+                lock (settings)
                 {
-                    lastSession = r;
-                    settings.Name = r.Username ?? settings.Name;
-                    settings.Save(paths);
-                    PushEvent("state", new Dictionary<string, object> { ["signedIn"] = true, ["name"] = settings.Name });
-                }
-                else
-                {
-                    // Stale credentials — drop them so the login screen appears.
-                    settings.SetPassword("", false);
-                    // Saving the cleared password means the next GetInitialState reports signed
-                    // out.
-                    settings.Save(paths);
-                    PushEvent("state", new Dictionary<string, object> { ["signedIn"] = false });
+                    if (settings.GetPassword() != pw) return;
+                    if (r.Ok)
+                    {
+                        lastSession = r;
+                        settings.Name = r.Username ?? settings.Name;
+                        settings.Save(paths);
+                        PushEvent("state", new Dictionary<string, object> { ["signedIn"] = true, ["name"] = settings.Name });
+                    }
+                    else
+                    {
+                        // Stale credentials — drop them so the login screen appears.
+                        settings.SetPassword("", false);
+                        // Saving the cleared password means the next GetInitialState reports signed
+                        // out.
+                        settings.Save(paths);
+                        PushEvent("state", new Dictionary<string, object> { ["signedIn"] = false });
+                    }
                 }
             }
             catch (Exception ex) { Log.Write("silent sign-in: " + ex.Message); }
