@@ -20,7 +20,7 @@ namespace SelvaRa
         public GameLauncher(Paths p) { paths = p; }
 
         /// <summary>The game folder to launch from, set by MainForm before each launch.</summary>
-        public string Settings_GameDir { get; set; }
+        public string GameDir { get; set; }
 
         public LocalProxy Proxy { get; private set; }
 
@@ -43,12 +43,12 @@ namespace SelvaRa
         /// </summary>
         public string Launch(string code, Action<string> onState)
         {
-            if (!LooksLikeGameFolder(Settings_GameDir))
+            if (!LooksLikeGameFolder(GameDir))
                 return "Pick the game folder first: it must hold FortniteGame\\Binaries\\Win64\\FortniteClient-Win64-Shipping.exe.";
             try
             {
                 if (Proxy == null) Proxy = new LocalProxy(Backend.BaseAddress);
-                string exe = GameExe(Settings_GameDir);
+                string exe = GameExe(GameDir);
                 var p = new Process
                 {
                     StartInfo = new ProcessStartInfo(exe,

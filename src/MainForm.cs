@@ -397,7 +397,7 @@ namespace SelvaRa
 
             // Passes the current folder to the launcher just before each launch, so a folder
             // changed since startup is used.
-            game.Settings_GameDir = settings.GameDir;
+            game.GameDir = settings.GameDir;
             // Launch returns null on success or an error text; the callback raises a "closed"
             // event for the page when the game reports it has closed.
             string status = game.Launch(session.Code, state =>
