@@ -386,10 +386,10 @@ namespace SelvaRa
             LoginResult session = lastSession;
             // A fresh login is tried only when remember is on and a non-empty password is stored;
             // if it fails, the cached session from the last sign-in is used.
-            string pw2 = settings.Remember ? settings.GetPassword() : null;
-            if (!string.IsNullOrEmpty(pw2))
+            string pw = settings.Remember ? settings.GetPassword() : null;
+            if (!string.IsNullOrEmpty(pw))
             {
-                LoginResult fresh = Backend.Login(settings.Email, pw2);
+                LoginResult fresh = Backend.Login(settings.Email, pw);
                 if (fresh.Ok) session = fresh;
             }
             if (session == null || !session.Ok)
