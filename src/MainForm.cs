@@ -143,7 +143,7 @@ namespace SelvaRa
         // Web <-> C#: JSON protocol
         //   JS -> C#:  {"id":N, "method":"SignIn", "args":[...]}   (id optional for fire-and-forget)
         //   C# -> JS:  {"id":N, "ok":true,  "result":{...}}  or  {"id":N, "ok":false, "error":"..."}
-        //   C# -> JS:  {"evt":"progress", "payload":{...}}        (unsolicited events)
+        //   C# -> JS:  {"evt":"state", "payload":{...}}           (unsolicited events)
         // ------------------------------------------------------------------
 
         void OnWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
